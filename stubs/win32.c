@@ -115,11 +115,12 @@ int IsIconic(Window window)
     return iconic;
 }
 
+/* Only SW_RESTORE is asked for: the window is mapped and raised. */
 int ShowWindow(Window window, int command)
 {
     int visible = IsWindowVisible(window);
     if (!display) { return 0; }
-    if (command == 0) { XUnmapWindow(display, window); } else { XMapRaised(display, window); }
+    XMapRaised(display, window);
     XFlush(display);
     return visible;
 }
@@ -128,7 +129,6 @@ int SetForegroundWindow(Window window)
 {
     if (!connection()) { return 0; }
     XMapRaised(display, window);
-    XSync(display, False);
     XSetInputFocus(display, window, RevertToParent, CurrentTime);
     XSync(display, False);
     return 1;
