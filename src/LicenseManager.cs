@@ -205,7 +205,7 @@ internal sealed class LicenseManager
             HttpWebResponse failed = exception.Response as HttpWebResponse;
             // 403 and 409 become ArgumentException with user-facing text; everything else becomes
             // a generic network message.
-            if (failed != null) { int code2 = (int)failed.StatusCode; failed.Dispose(); if (code2 == 403) { throw new ArgumentException("Ez a kód ehhez az alkalmazáshoz nem használható."); } if (code2 == 409) { throw new ArgumentException("Minden eszközhely foglalt. A PC külön eszköznek számít. Keresd az ügyfélszolgálatot."); } }
+            if (failed != null) { int status = (int)failed.StatusCode; failed.Dispose(); if (status == 403) { throw new ArgumentException("Ez a kód ehhez az alkalmazáshoz nem használható."); } if (status == 409) { throw new ArgumentException("Minden eszközhely foglalt. A PC külön eszköznek számít. Keresd az ügyfélszolgálatot."); } }
             throw new IOException("Az aktiválás sikertelen. Ellenőrizd az internetkapcsolatot, és próbáld újra.");
         }
     }
